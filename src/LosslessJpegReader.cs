@@ -1,0 +1,161 @@
+using System;
+using System.Windows.Forms;
+
+namespace FocusPockus
+{
+ partial class LosslessJpegReader
+ {
+  // The following are hard-codings or Canons implementation of Lossless JPEG
+  const int MAX_CHANNELS = 3;
+  
+  // width and height will be read from CanonCR2 header and must be set here
+  // -> CR2Reader will take care of it
+  internal uint m_uiWidth, m_uiHeight;
+
+  // number of channels, read from SOF0 header
+  protected uint m_uiChannelCount; 
+
+  // colour depth, read from SOF0 header
+  protected uint m_uiBitsPerChannel;
+
+  /// <summary>
+  /// One start value per channel, filled by InitPredictors; null until both channel count and bit
+  /// depth are known and valid.
+  /// </summary>
+  protected Int32[] m_aiPredictors = null;
+
+  
+
+  // property accessors
+  internal uint ChannelCount {set{
+   m_uiChannelCount = value;
+   // Predictors need both the channel count and the bit depth, so whichever setter runs second
+   // builds them.
+   if (m_uiBitsPerChannel!=0) InitPredictors();
+  } get { return m_uiChannelCount; }}
+
+  protected short[,] m_asRawBuffer = null;
+  protected RawReader m_Owner = null;
+  protected int m_iCallbackEveryNRows = 50;
+  internal RawReader Owner { set { m_Owner = value; } }
+  internal int CallBackAfter { set { m_iCallbackEveryNRows=value; } }
+  internal uint BitsPerChannel{
+  set {
+   m_uiBitsPerChannel = value;
+   if (m_uiChannelCount!=0) InitPredictors();
+  }
+  get { return m_uiBitsPerChannel; }}
+
+  internal HuffmanDecoder[] m_aHuffmanDecoders = new HuffmanDecoder[MAX_CHANNELS];
+
+  public LosslessJpegReader()
+  {
+  }
+
+  public LosslessJpegReader(uint uiWidth, uint uiHeight, uint uiChanCount, uint uiBitsPerChannel)
+  {
+   m_uiWidth = uiWidth;
+   m_uiHeight = uiHeight;
+   m_uiChannelCount = uiChanCount;
+   m_uiBitsPerChannel = uiBitsPerChannel;
+   InitPredictors();
+  }
+
+  protected void InitPredictors()
+  {
+   Int32 TwoPow;
+   if (m_uiChannelCount>MAX_CHANNELS || m_uiChannelCount==0 || m_uiBitsPerChannel==0)
+    return;
+
+   m_aiPredictors = new Int32[m_uiChannelCount];
+   // The predictor starts at the midpoint of the sample range, e.g. 12 bits gives 1<<11 = 2048.
+   TwoPow = 1<<(Int32)(m_uiBitsPerChannel-1);
+
+   for (int i=0; i<m_uiChannelCount; i++) m_aiPredictors[i] = TwoPow;
+  }
+
+  internal short[,] ReadJpeg(RawBinReader binReader, ushort usCanonTileWidth, ushort usCanonLastTileWidth)
+  {
+   // Inside entropy-coded data a 0xFF byte is followed by a stuffed 0x00 that is not part of the
+   // bitstream.
+   binReader.SkipByteAfterFF = true; // lossless jpeg reader expects to be able to read FF00 as a byte FF, while not acutally reading the byte 00
+
+   Int32 uiX, uiY, iMaxOutX;
+   short[] asCurrentRow;
+
+   if (m_uiWidth==0 || m_uiHeight==0 || m_uiChannelCount==0 || m_uiChannelCount>MAX_CHANNELS)
+    throw new InvalidFileContentException("Invalid lossless JPEG dimensions");
+
+   long lMaxOutX = (long)m_uiWidth*m_uiChannelCount;
+   // Both the row length and the whole buffer must fit in an int, because the arrays are indexed
+   // with int.
+   if (lMaxOutX>int.MaxValue || lMaxOutX*m_uiHeight>int.MaxValue)
+    throw new InvalidFileContentException("Invalid lossless JPEG dimensions");
+
+   iMaxOutX = (int)lMaxOutX;
+
+                 // The raw buffer can be several megabytes, so memory from the previous image is
+                 // reclaimed before allocating.
+                 System.GC.Collect();
+                 System.GC.WaitForPendingFinalizers(); // Free memory NOW!
+   // The existing buffer is reused only when its shape matches exactly; otherwise a new one is
+   // allocated.
+   if (m_asRawBuffer==null || m_asRawBuffer.Rank!=2 || m_asRawBuffer.GetLength(0)!=m_uiHeight || m_asRawBuffer.GetLength(1)!=iMaxOutX)
+
+    m_asRawBuffer = new short[m_uiHeight, iMaxOutX];
+   
+   // row buffer for completely reducing predictors and rectangleizing tiles
+   asCurrentRow = new short[iMaxOutX];
+
+   // Tile count is the number of whole tiles per decoded row, e.g. 5184 samples over 1728-wide
+   // tiles gives 3. Zero means no tiling.
+   int iCanonTileCount = usCanonTileWidth>0 ? (int)((uint)iMaxOutX/(uint)usCanonTileWidth) : 0;
+   if (usCanonTileWidth>0 && iCanonTileCount==0)
+    throw new InvalidFileContentException("Invalid Canon tile width");
+   // Each tile takes this many decoded rows, e.g. 3456 rows over 3 tiles gives 1152.
+   int iCanonTileHeight = usCanonTileWidth>0 ? (int)((uint)m_uiHeight/(uint)iCanonTileCount) : 0;
+   if (usCanonTileWidth>0 && iCanonTileHeight==0)
+    throw new InvalidFileContentException("Invalid Canon tile width");
+	
+   for (uiY=0; uiY<m_uiHeight; uiY++)
+   { 
+    // The progress animation advances every N decoded rows, and only when an owner is set.
+    if (m_Owner!=null && uiY % m_iCallbackEveryNRows == 0)
+     m_Owner.UpdateAnimCallback();
+
+    LoadRow(binReader, asCurrentRow);
+
+    // asCurrentRow now contains the decoded values of the current row
+
+    for (uiX=0; uiX<iMaxOutX; uiX++)
+    {   
+     Int32 iRealX = (Int32)uiX, iRealY = (Int32)uiY; // for canon tiles...
+     // if this is a tile'd type, move it back to original pixel...
+
+     if (iCanonTileCount>0)
+     {
+      // A Canon CR2 contains a single JPEG file with each line being a different colour
+      // The file is read horizontally, but there's a different sensor for each colour
+      // which has been arranged in rows, in order to reconstruct the image we need to
+      // read the line as if it characters from the tiles were concatenated
+
+      iRealX = (Int32)(uiX%usCanonTileWidth + (uiY/iCanonTileHeight)*usCanonTileWidth);
+      // Decoded rows are split across tiles, so sample x of row y goes to column (x mod tilewidth)
+      // + (y div tileheight)*tilewidth and row (y mod tileheight)*tilecount + x div tilewidth.
+      iRealY = (Int32)((uiY%iCanonTileHeight)*iCanonTileCount + (uiX/usCanonTileWidth));
+      // A tile width that does not divide the row evenly could map a sample outside the buffer.
+      if (iRealX<0 || iRealX>=iMaxOutX || iRealY<0 || (uint)iRealY>=m_uiHeight)
+       throw new InvalidFileContentException("Invalid Canon tile layout");
+     }
+     m_asRawBuffer[iRealY,iRealX] = asCurrentRow[uiX];
+    }
+   }
+
+   // Reset so later header reads are not affected by the byte stuffing rule.
+   binReader.SkipByteAfterFF = false;
+
+   return m_asRawBuffer;
+  }
+
+ }
+}
