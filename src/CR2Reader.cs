@@ -499,7 +499,7 @@ namespace FocusPockus
                         m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal = abtData[5];
                         m_Ifds[m_iRawIFDindex].channelsPerPixel.type = Tag.ValueType.Byte;
                         m_Metadata.uiChannelCount = (uint)m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
-                        m_LJpegReader.ChannelCount = (int)m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
+                        m_LJpegReader.ChannelCount = (uint)m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
 
                         // Real width is a width per all channels minus black pixels space
                         m_Metadata.uiRealWidth = (uint)m_Ifds[m_iRawIFDindex].width.usVal*m_Metadata.uiChannelCount - LEFT_BLACK_SPACE - 2;
@@ -562,6 +562,42 @@ namespace FocusPockus
                 (usMarker != (ushort)JpegMarkers.StartOfScan));
             // Restore current byte order
             m_binReader.ByteOrder = boPrevByteOrder;
+        }
+
+        /// <summary>
+        /// Decodes the scan that ReadMetadata left the stream at, stretches it by the auto contrast
+        /// and makes the thumbnail.
+        /// </summary>
+        internal override void ReadRaw()
+        {
+            m_asRawBuffer = m_LJpegReader.ReadJpeg(m_binReader, m_usCanonTileWidth, m_usCanonLastTileWidth);
+
+            // Histogram of the real image area, indexed by value + 32768
+            int[] aiHistogram = new int[65536];
+            for (uint y = m_Metadata.uiRealImgOffsetY; y < m_Metadata.uiRealImgOffsetY + m_Metadata.uiRealHeight; y++)
+                for (uint x = m_Metadata.uiRealImgOffsetX; x < m_Metadata.uiRealImgOffsetX + m_Metadata.uiRealWidth; x++)
+                    aiHistogram[m_asRawBuffer[y, x] + 32768]++;
+
+            // The tolerance is a percentage: that many samples may lie below the minimum, and as
+            // many above the maximum
+            long lCut = (long)((double)m_Metadata.uiRealWidth * m_Metadata.uiRealHeight * m_dAutoContrastTolerance / 100);
+            long lSum = 0;
+            int iMin = 0, iMax = 65535;
+            while (iMin < 65535 && (lSum += aiHistogram[iMin]) <= lCut) iMin++;
+            lSum = 0;
+            while (iMax > 0 && (lSum += aiHistogram[iMax]) <= lCut) iMax--;
+            m_sMinValue = (short)(iMin - 32768);
+            m_sMaxValue = (short)(iMax - 32768);
+
+            if (m_sMaxValue > m_sMinValue)
+            {
+                for (int y = 0; y < m_asRawBuffer.GetLength(0); y++)
+                    for (int x = 0; x < m_asRawBuffer.GetLength(1); x++)
+                        m_asRawBuffer[y, x] = (short)RawBinReader.ClipTo12Bits(
+                            (m_asRawBuffer[y, x] - m_sMinValue) * 4095 / (m_sMaxValue - m_sMinValue));
+            }
+
+            GenerateThumbnail();
         }
 
         /// <summary>

@@ -30,9 +30,9 @@ namespace FocusPockus
 				hashTable["SaveStartLocation"]="1";
 				hashTable["FileNamesAsBmp"]="1";
 				string strPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
-				// Drops the first eight characters of the CodeBase URI so the path starts at the
-				// drive letter, then cuts at the last slash to leave the folder.
-				strPath = strPath.Substring(8);
+				// The local path of the CodeBase URI with "/" separators, on Windows and on Mono
+				// alike, then cut at the last slash to leave the folder.
+				strPath = new Uri(strPath).LocalPath.Replace('\\', '/');
 				strPath = strPath.Substring(0,strPath.LastIndexOf("/"));
 				hashTable["StartLocation"]=strPath;
 				
@@ -54,9 +54,8 @@ namespace FocusPockus
 					strLine = strLine.Trim();
 					if (!strLine.StartsWith("#"))
 					{
-						// Splitting on every = keeps only the text before a second =, so a value
-						// containing = is cut short.
-						string[] tmp = strLine.Split(new char[]{'='});
+						// Split on the first = only, so a value may contain =.
+						string[] tmp = strLine.Split(new char[]{'='}, 2);
 						if (tmp.Length>1)
 						{
 							tmp[0]=tmp[0].Trim();
@@ -140,7 +139,7 @@ namespace FocusPockus
 					strLine = strLine.Trim();
 					if (!strLine.StartsWith("#"))
 					{
-						string[] tmp = strLine.Split(new char[]{'='});
+						string[] tmp = strLine.Split(new char[]{'='}, 2);
 						if (tmp.Length>1)
 						{
 							tmp[0]=tmp[0].Trim();

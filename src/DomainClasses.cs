@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
+using System.Reflection;
 
 namespace FocusPockus
 {
@@ -47,6 +48,23 @@ namespace FocusPockus
       internal static int m_iThumbHeight  = 48;
       internal static int m_iThumb_TextSpace = 2;
 
+      internal ThumbList()
+      {
+         m_scrollBar = new HScrollBar();
+         Controls.Add(m_scrollBar);
+         m_scrollBar.ValueChanged += new EventHandler(ThumbList_ScrollBarValueChange);
+         MouseDown += new MouseEventHandler(ThumbList_MouseDown);
+         m_BackBrush    = new SolidBrush(BackColor);
+         m_SelectionPen = new Pen(Color.Blue);
+         m_ViewRectPen  = new Pen(Color.Red);
+         Assembly asm = Assembly.GetExecutingAssembly();
+         m_bmpFolder        = new Bitmap(asm.GetManifestResourceStream("FocusPockus.Folder.png"));
+         m_FolderUp         = new Bitmap(asm.GetManifestResourceStream("FocusPockus.FolderUp.png"));
+         m_bmpCR2           = new Bitmap(asm.GetManifestResourceStream("FocusPockus.CR2.png"));
+         m_bmpCompactFlash  = new Bitmap(asm.GetManifestResourceStream("FocusPockus.CompactFlash.png"));
+         m_bmpSecureDigital = new Bitmap(asm.GetManifestResourceStream("FocusPockus.SecureDigital.png"));
+         m_iSelectedDirElemIdx = -1;
+      }
       internal MainForm Owner { set { m_owner = value; } }
       /// <summary>
       /// Replaces the picture of the selected raw entry; nothing happens while no entry is selected
@@ -205,7 +223,7 @@ namespace FocusPockus
                // Click position inside the thumbnail, clamped to 0..71 by 0..47, passed to the
                // owner, which returns the rectangle of the region shown at full size, in thumbnail
                // coordinates.
-               int iXinThumb = ptn.X - i * (m_iThumbWidth + m_iInterThumbSpace);
+               int iXinThumb = ptn.X - i * (m_iThumbWidth + m_iInterThumbSpace) - (m_iInterThumbSpace >> 1);
                int iYinThumb = ptn.Y - (m_iInterThumbSpace >> 1);
                int iX, iY;
                if (iXinThumb < 0)                iX  =  0;

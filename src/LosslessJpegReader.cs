@@ -157,5 +157,29 @@ namespace FocusPockus
    return m_asRawBuffer;
   }
 
+  /// <summary>
+  /// Decodes one row of the scan (predictor 1). Sample x belongs to channel x % channel count; the
+  /// first sample of each channel is predicted from the first one of the row above, every other
+  /// one from the previous sample of its channel.
+  /// </summary>
+  protected void LoadRow(RawBinReader binReader, short[] asRow)
+  {
+   int iChannels = (int)m_uiChannelCount;
+   for (int iX=0; iX<asRow.Length; iX++)
+   {
+    int iChan = iX % iChannels;
+    // The Huffman code gives the bit length of the difference; 16 means 32768 with no bits.
+    short sBitLen = (short)m_aHuffmanDecoders[iChan].Decode(binReader);
+    int iDiff = sBitLen==0 ? 0 : sBitLen==16 ? 32768 : binReader.ReadBitsCompTo2(sBitLen);
+    if (iX<iChannels)
+    {
+     m_aiPredictors[iChan] += iDiff;
+     asRow[iX] = (short)m_aiPredictors[iChan];
+    }
+    else
+     asRow[iX] = (short)(asRow[iX-iChannels] + iDiff);
+   }
+  }
+
  }
 }

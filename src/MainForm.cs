@@ -107,13 +107,23 @@ namespace FocusPockus
       rawReader.Owner = null;
       aniPanel.Visible = false;
      }
-     rawReader.OpenRaw(strRawFileName);
-     rawReader.ReadMetadata();
-     m_ShownImgMeta = rawReader.Meta;
-     // The view's old raw data is released before the new raw image is decoded, so both are never
-     // held at once.
-     ViewBox.NullRawData();
-     rawReader.ReadRaw();
+     try
+     {
+      rawReader.OpenRaw(strRawFileName);
+      if (!rawReader.ReadMetadata())
+       throw new InvalidFileContentException("No raw image found in this file");
+      m_ShownImgMeta = rawReader.Meta;
+      // The view's old raw data is released before the new raw image is decoded, so both are never
+      // held at once.
+      ViewBox.NullRawData();
+      rawReader.ReadRaw();
+     }
+     catch (InvalidFileContentException ex)
+     {
+      aniPanel.Visible = false;
+      MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+      return rectRet;
+     }
 
      ThumbList.SelectedElemThumb = rawReader.Thumbnail;
     }
@@ -241,7 +251,7 @@ namespace FocusPockus
    if (m_strStartPosition==null || m_strStartPosition=="")
    {
     string strCurFile = Assembly.GetExecutingAssembly().GetName().CodeBase;
-    strCurFile = strCurFile.Substring(8, strCurFile.Length-8);
+    strCurFile = new Uri(strCurFile).LocalPath.Replace('\\', '/');
     strCurFile = strCurFile.Substring(0, strCurFile.LastIndexOf("/"));
 
     ThumbList.Directory = strCurFile;
@@ -323,6 +333,8 @@ namespace FocusPockus
    {
     ViewBox.ClientSize = new Size(iNewViewWidth, iNewViewHeight);
     ViewBox.CreateBitmap();
+    // The new bitmap is filled again around the same centre
+    ViewBox.Center = ViewBox.Center;
     m_iViewWidth = iNewViewWidth;
     m_iViewHeight = iNewViewHeight;
    }

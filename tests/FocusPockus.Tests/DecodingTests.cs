@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace FocusPockus.Tests
+{
+ public class DecodingTests
+ {
+  // 96 samples a row, 32 rows: the real area starts at 75,13 and is 20 by 18 for the default model
+  static short[,] Mosaic()
+  {
+   short[,] as2 = Cr2Writer.Noise(32, 96);
+   as2[13, 75] = 0;
+   as2[30, 94] = 4095;
+   return as2;
+  }
+
+  static CR2Reader Decode(byte[] abFile, double dTolerance)
+  {
+   CR2Reader reader = Cr2Writer.Open(Cr2Writer.TempFile(abFile));
+   reader.AutoContrastTolerance = dTolerance;
+   Assert.True(reader.ReadMetadata());
+   reader.ReadRaw();
+   return reader;
+  }
+
+  [Fact]
+  public void SlicedScanDecodesToTheMosaicEncoded()
+  {
+   short[,] asMosaic = Mosaic();
+   CR2Reader reader = Decode(Cr2Writer.Write(asMosaic, 48), 0);
+
+   Assert.Equal(asMosaic, reader.RawData);
+   Assert.Equal(72, reader.Thumbnail.Width);
+   Assert.Equal(48, reader.Thumbnail.Height);
+  }
+
+  [Fact]
+  public void AutoContrastStretchesBetweenTheTolerancePercentiles()
+  {
+   // Distinct values 500, 505, ... over the 360 samples of the real area; 10 % cuts 36 a side
+   short[,] asMosaic = new short[32, 96];
+   for (int k = 0; k < 360; k++)
+    asMosaic[13 + k/20, 75 + k%20] = (short)(500 + 5*k);
+   CR2Reader reader = Decode(Cr2Writer.Write(asMosaic, 0), 10);
+
+   short[] asReal = Enumerable.Range(0, 360).Select(k => reader.RawData[13 + k/20, 75 + k%20]).ToArray();
+   Assert.Equal(37, asReal.Count(s => s == 0));
+   Assert.Equal(37, asReal.Count(s => s == 4095));
+   // 1400 lies between 680 and 2115
+   Assert.Equal((1400-680)*4095/(2115-680), asReal[180]);
+  }
+
+  [Theory]
+  [InlineData(Cr2Writer.DEFAULT_MODEL, 74, 12)]
+  [InlineData("Canon EOS 400D DIGITAL", 42, 18)]
+  [InlineData("Canon EOS 350D DIGITAL", 42, 14)]
+  [InlineData("Canon EOS 5D", 90, 34)]
+  public void MetadataAndBlackBordersOfTheModel(string strModel, int iLeft, int iTop)
+  {
+   CR2Reader reader = Cr2Writer.Open(Cr2Writer.TempFile(Cr2Writer.Write(Mosaic(), 48, strModel)));
+   Assert.True(reader.ReadMetadata());
+   Metadata meta = reader.Meta;
+
+   Assert.Equal("Canon", meta.strCamMake);
+   Assert.Equal(strModel, meta.strCamModel);
+   Assert.Equal(new DateTime(2008, 5, 17, 14, 30, 5), meta.dtDateTime);
+   Assert.Equal(250u, meta.ratlShutterSpeed.uiDenominator);
+   Assert.Equal(5.6m, meta.decApperture);
+   Assert.Equal(400u, meta.uiISOspeed);
+   Assert.Equal(50m, meta.decFocalLength);
+   Assert.Equal(new uint[] { 48, 32, 2, 12 }, new[] { meta.uiImageWidth, meta.uiImageHeight, meta.uiChannelCount, meta.uiBitsPerChannel });
+   Assert.Equal(new uint[] { (uint)iLeft+1, (uint)iTop+1, (uint)(96-iLeft-2), (uint)(32-iTop-2) },
+    new[] { meta.uiRealImgOffsetX, meta.uiRealImgOffsetY, meta.uiRealWidth, meta.uiRealHeight });
+  }
+
+  [Theory]
+  [InlineData(0, (byte)'X', "Unrecognizable byte order")]
+  [InlineData(2, (byte)43, "Cannot read this raw format!")]
+  [InlineData(0x400, (byte)0, "Invalid JPEG block start")]
+  public void FilesThatAreNoCanonRawAreRejected(int iPos, byte bt, string strMessage)
+  {
+   byte[] abFile = Cr2Writer.Write(Mosaic(), 48);
+   abFile[iPos] = bt;
+   string strFile = Cr2Writer.TempFile(abFile);
+
+   InvalidFileContentException ex = Assert.Throws<InvalidFileContentException>(() => Cr2Writer.Open(strFile).ReadMetadata());
+   Assert.Equal(strMessage, ex.Message);
+  }
+ }
+}
