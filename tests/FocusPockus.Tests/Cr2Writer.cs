@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
-using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -123,39 +121,6 @@ namespace FocusPockus.Tests
    string strFile = Path.GetTempFileName();
    File.WriteAllBytes(strFile, ab);
    return strFile;
-  }
-
-  /// <summary>Reads a non-public field, looking in the base classes too.</summary>
-  internal static object Field(object o, string strName)
-  {
-   for (Type t = o.GetType(); ; t = t.BaseType)
-   {
-    FieldInfo fi = t.GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-    if (fi != null) return fi.GetValue(o);
-   }
-  }
-
-  /// <summary>Runs act; handle gets the first modal form (a dialog or a MessageBox) it opens.</summary>
-  internal static void WhenModal(Action act, Action<Form> handle)
-  {
-   Timer timer = new Timer();
-   timer.Interval = 50;
-   timer.Tick += delegate
-   {
-    foreach (Form f in Application.OpenForms)
-     if (f.Modal) { timer.Stop(); handle(f); return; }
-   };
-   timer.Start();
-   try { act(); }
-   finally { timer.Dispose(); }
-  }
-
-  /// <summary>Closes the MessageBox that act shows and returns its text.</summary>
-  internal static string MessageOf(Action act)
-  {
-   string strText = null;
-   WhenModal(act, f => { strText = (string)Field(f, "msgbox_text"); f.Close(); });
-   return strText;
   }
  }
 }

@@ -28,11 +28,44 @@ namespace FocusPockus.Tests
    Directory.Delete(m_strDir, true);
   }
 
+  /// <summary>Reads a non-public field, looking in the base classes too.</summary>
+  internal static object Field(object o, string strName)
+  {
+   for (Type t = o.GetType(); ; t = t.BaseType)
+   {
+    FieldInfo fi = t.GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+    if (fi != null) return fi.GetValue(o);
+   }
+  }
+
+  /// <summary>Runs act; handle gets the first modal form (a dialog or a MessageBox) it opens.</summary>
+  internal static void WhenModal(Action act, Action<Form> handle)
+  {
+   Timer timer = new Timer();
+   timer.Interval = 50;
+   timer.Tick += delegate
+   {
+    foreach (Form f in Application.OpenForms)
+     if (f.Modal) { timer.Stop(); handle(f); return; }
+   };
+   timer.Start();
+   try { act(); }
+   finally { timer.Dispose(); }
+  }
+
+  /// <summary>Closes the MessageBox that act shows and returns its text.</summary>
+  internal static string MessageOf(Action act)
+  {
+   string strText = null;
+   WhenModal(act, f => { strText = (string)Field(f, "msgbox_text"); f.Close(); });
+   return strText;
+  }
+
   protected string CfgPath { get { return Path.Combine(m_strDir, "FocusPockus.cfg"); } }
 
-  internal static ThumbList Strip(MainForm form) { return (ThumbList)Cr2Writer.Field(form, "ThumbList"); }
-  internal static ViewBox View(MainForm form) { return (ViewBox)Cr2Writer.Field(form, "ViewBox"); }
-  internal static DirElement[] Entries(MainForm form) { return (DirElement[])Cr2Writer.Field(Strip(form), "m_aDirElements"); }
+  internal static ThumbList Strip(MainForm form) { return (ThumbList)Field(form, "ThumbList"); }
+  internal static ViewBox View(MainForm form) { return (ViewBox)Field(form, "ViewBox"); }
+  internal static DirElement[] Entries(MainForm form) { return (DirElement[])Field(Strip(form), "m_aDirElements"); }
 
   internal static void Click(Control ctl, int x, int y)
   {
@@ -75,17 +108,17 @@ namespace FocusPockus.Tests
 
     Assert.Equal(m_strDir, strip.Directory);
     Assert.Equal(new[] { "a.CR2", "b.cr2" }, aEntries.Take(2).Select(e => e.name).OrderBy(s => s));
-    Assert.All(aEntries.Take(2), e => Assert.Same(Cr2Writer.Field(strip, "m_bmpCR2"), e.thumb));
+    Assert.All(aEntries.Take(2), e => Assert.Same(Field(strip, "m_bmpCR2"), e.thumb));
     Assert.Equal(DirElemType.UpDir, aEntries[2].type);
-    Assert.Same(Cr2Writer.Field(strip, "m_FolderUp"), aEntries[2].thumb);
+    Assert.Same(Field(strip, "m_FolderUp"), aEntries[2].thumb);
     Assert.Equal(new[] { "CF Card", "SD Card", "sub" }, aEntries.Skip(3).Select(e => e.name).OrderBy(s => s));
-    Assert.Same(Cr2Writer.Field(strip, "m_bmpSecureDigital"), aEntries.Single(e => e.name == "SD Card").thumb);
-    Assert.Same(Cr2Writer.Field(strip, "m_bmpCompactFlash"), aEntries.Single(e => e.name == "CF Card").thumb);
-    Assert.Same(Cr2Writer.Field(strip, "m_bmpFolder"), aEntries.Single(e => e.name == "sub").thumb);
+    Assert.Same(Field(strip, "m_bmpSecureDigital"), aEntries.Single(e => e.name == "SD Card").thumb);
+    Assert.Same(Field(strip, "m_bmpCompactFlash"), aEntries.Single(e => e.name == "CF Card").thumb);
+    Assert.Same(Field(strip, "m_bmpFolder"), aEntries.Single(e => e.name == "sub").thumb);
     // The strip paints with no entry selected: no frame at the left edge of the first entry
     Bitmap bmp = new Bitmap(strip.Width, strip.Height);
     strip.DrawToBitmap(bmp, strip.ClientRectangle);
-    Assert.NotEqual(((Pen)Cr2Writer.Field(strip, "m_SelectionPen")).Color.ToArgb(), bmp.GetPixel(0, 20).ToArgb());
+    Assert.NotEqual(((Pen)Field(strip, "m_SelectionPen")).Color.ToArgb(), bmp.GetPixel(0, 20).ToArgb());
    }
   }
 
@@ -115,10 +148,10 @@ namespace FocusPockus.Tests
 
     Bitmap bmpThumb = Entries(form)[0].thumb;
     Assert.Equal(new Size(72, 48), bmpThumb.Size);
-    Assert.NotSame(Cr2Writer.Field(Strip(form), "m_bmpCR2"), bmpThumb);
+    Assert.NotSame(Field(Strip(form), "m_bmpCR2"), bmpThumb);
     Assert.Equal(new Point(170, 105), View(form).Center);
     // 180 view pixels are 38 of the 72 thumbnail pixels across and 41 of the 48 down
-    Assert.Equal(new Rectangle(17, 4, 38, 41), Cr2Writer.Field(Strip(form), "rectToDraw"));
+    Assert.Equal(new Rectangle(17, 4, 38, 41), Field(Strip(form), "rectToDraw"));
 
     // The same file again is not decoded again; only the centre moves
     ClickEntry(form, "a.CR2", 40, 24);
@@ -139,10 +172,10 @@ namespace FocusPockus.Tests
    using (MainForm form = new MainForm())
    {
     Rectangle rect = new Rectangle(1, 1, 1, 1);
-    Assert.Equal(strMessage, Cr2Writer.MessageOf(() => rect = form.RawClicked(m_strDir + "/x.CR2", 10, 10)));
+    Assert.Equal(strMessage, MessageOf(() => rect = form.RawClicked(m_strDir + "/x.CR2", 10, 10)));
 
     Assert.Equal(Rectangle.Empty, rect);
-    Assert.False(((Control)Cr2Writer.Field(form, "aniPanel")).Visible);
+    Assert.False(((Control)Field(form, "aniPanel")).Visible);
    }
   }
  }

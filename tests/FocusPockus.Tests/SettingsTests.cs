@@ -12,7 +12,7 @@ namespace FocusPockus.Tests
   static void InDialog(MainForm form, Action<SettingsForm> handle)
   {
    form.Show();
-   Cr2Writer.WhenModal(((Button)Cr2Writer.Field(form, "btnSettings")).PerformClick, f => handle((SettingsForm)f));
+   WhenModal(((Button)Field(form, "btnSettings")).PerformClick, f => handle((SettingsForm)f));
   }
 
   static void Press(Form f, string strButton) { ((Button)f.Controls[strButton]).PerformClick(); }
@@ -88,7 +88,7 @@ namespace FocusPockus.Tests
    File.WriteAllText(CfgPath, "ViewWidth=" + strValue + "\nStartLocation=" + m_strDir + "\n");
    MainForm form = null;
 
-   Assert.Equal(strMessage, Cr2Writer.MessageOf(() => form = new MainForm()));
+   Assert.Equal(strMessage, MessageOf(() => form = new MainForm()));
    Assert.Equal(180, View(form).ClientSize.Width);
    form.Dispose();
   }
