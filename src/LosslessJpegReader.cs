@@ -107,15 +107,13 @@ namespace FocusPockus
    // row buffer for completely reducing predictors and rectangleizing tiles
    asCurrentRow = new short[iMaxOutX];
 
-   // Tile count is the number of whole tiles per decoded row, e.g. 5184 samples over 1728-wide
-   // tiles gives 3. Zero means no tiling.
-   int iCanonTileCount = usCanonTileWidth>0 ? (int)((uint)iMaxOutX/(uint)usCanonTileWidth) : 0;
-   if (usCanonTileWidth>0 && iCanonTileCount==0)
-    throw new InvalidFileContentException("Invalid Canon tile width");
-   // Each tile takes this many decoded rows, e.g. 3456 rows over 3 tiles gives 1152.
-   int iCanonTileHeight = usCanonTileWidth>0 ? (int)((uint)m_uiHeight/(uint)iCanonTileCount) : 0;
-   if (usCanonTileWidth>0 && iCanonTileHeight==0)
-    throw new InvalidFileContentException("Invalid Canon tile width");
+   // Tile count is the number of slices before the last one, e.g. 5592 samples a row in slices of
+   // 1848, 1848 and 1896 give 2. Slice widths must add up to the row. Zero width means no tiling.
+   int iCanonTileCount = usCanonTileWidth>0 ? (iMaxOutX-usCanonLastTileWidth)/usCanonTileWidth : 0;
+   if (usCanonTileWidth>0 && (iCanonTileCount<0 || (long)iCanonTileCount*usCanonTileWidth+usCanonLastTileWidth!=iMaxOutX))
+    throw new InvalidFileContentException("Invalid Canon tile layout");
+   // Each slice before the last holds all rows of its columns, e.g. 1728 by 3456 samples.
+   long lCanonTileSize = (long)usCanonTileWidth*m_uiHeight;
 	
    for (uiY=0; uiY<m_uiHeight; uiY++)
    { 
@@ -134,18 +132,15 @@ namespace FocusPockus
 
      if (iCanonTileCount>0)
      {
-      // A Canon CR2 contains a single JPEG file with each line being a different colour
-      // The file is read horizontally, but there's a different sensor for each colour
-      // which has been arranged in rows, in order to reconstruct the image we need to
-      // read the line as if it characters from the tiles were concatenated
-
-      iRealX = (Int32)(uiX%usCanonTileWidth + (uiY/iCanonTileHeight)*usCanonTileWidth);
-      // Decoded rows are split across tiles, so sample x of row y goes to column (x mod tilewidth)
-      // + (y div tileheight)*tilewidth and row (y mod tileheight)*tilecount + x div tilewidth.
-      iRealY = (Int32)((uiY%iCanonTileHeight)*iCanonTileCount + (uiX/usCanonTileWidth));
-      // A tile width that does not divide the row evenly could map a sample outside the buffer.
-      if (iRealX<0 || iRealX>=iMaxOutX || iRealY<0 || (uint)iRealY>=m_uiHeight)
-       throw new InvalidFileContentException("Invalid Canon tile layout");
+      // A Canon CR2 contains a single JPEG file whose scan holds the slices one after another,
+      // left to right; each slice holds all rows of its columns, top to bottom, so the sample's
+      // place in the scan gives its slice, and its place in the slice its row and column.
+      long lN = (long)uiY*iMaxOutX + uiX;
+      long lTile = Math.Min(lN/lCanonTileSize, iCanonTileCount);
+      long lTileWidth = lTile<iCanonTileCount ? usCanonTileWidth : usCanonLastTileWidth;
+      lN -= lTile*lCanonTileSize;
+      iRealX = (Int32)(lTile*usCanonTileWidth + lN%lTileWidth);
+      iRealY = (Int32)(lN/lTileWidth);
      }
      m_asRawBuffer[iRealY,iRealX] = asCurrentRow[uiX];
     }

@@ -122,6 +122,8 @@ namespace FocusPockus
      {
       aniPanel.Visible = false;
       MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+      // The strip painted while the message was open still shows the previous frame
+      ThumbList.Invalidate();
       return rectRet;
      }
 
@@ -248,7 +250,8 @@ namespace FocusPockus
    ThumbList.TabIndex = 2;
    ThumbList.Text = "ThumbList";
 
-   if (m_strStartPosition==null || m_strStartPosition=="")
+   // An empty or no longer existing start folder opens the program's own folder
+   if (m_strStartPosition==null || m_strStartPosition=="" || !Directory.Exists(m_strStartPosition))
    {
     string strCurFile = Assembly.GetExecutingAssembly().GetName().CodeBase;
     strCurFile = new Uri(strCurFile).LocalPath.Replace('\\', '/');
@@ -258,8 +261,6 @@ namespace FocusPockus
    }
    else
    {
-    if (!Directory.Exists(m_strStartPosition))
-     m_strStartPosition = "C:/";
     ThumbList.Directory = m_strStartPosition;
    }
 

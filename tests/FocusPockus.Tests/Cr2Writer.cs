@@ -16,7 +16,8 @@ namespace FocusPockus.Tests
  {
   internal const string DEFAULT_MODEL = "Canon EOS 20D";
 
-  internal static byte[] Write(short[,] asMosaic, int iTileWidth, string strModel = DEFAULT_MODEL)
+  /// <summary>Slices of iTileWidth, the last one iLastTileWidth wide (0: iTileWidth).</summary>
+  internal static byte[] Write(short[,] asMosaic, int iTileWidth, string strModel = DEFAULT_MODEL, int iLastTileWidth = 0)
   {
    byte[] ab = new byte[0x400];
    void U16(int iPos, uint ui) { ab[iPos] = (byte)ui; ab[iPos+1] = (byte)(ui>>8); }
@@ -40,8 +41,15 @@ namespace FocusPockus.Tests
    U32(0x260, 1); U32(0x264, 250); U32(0x268, 56); U32(0x26C, 10); U32(0x270, 50); U32(0x274, 1);
    Ifd(0x100, 0, 0x111,4,1,0x400, 0xC5D8,4,1,1, 0xC640,3,3,0x280);
    int iH = asMosaic.GetLength(0), iW = asMosaic.GetLength(1);
-   int iTiles = iTileWidth > 0 ? iW/iTileWidth : 0;
-   U16(0x280, (uint)Math.Max(iTiles-1, 0)); U16(0x282, (uint)iTileWidth); U16(0x284, (uint)iTileWidth);
+   if (iLastTileWidth == 0) iLastTileWidth = iTileWidth;
+   int iBefore = iTileWidth > 0 ? (iW-iLastTileWidth)/iTileWidth : 0;
+   U16(0x280, (uint)iBefore); U16(0x282, (uint)iTileWidth); U16(0x284, (uint)iLastTileWidth);
+   // The scan holds the slices left to right, each with all rows of its columns top to bottom
+   List<short> lstScan = new List<short>();
+   for (int t = 0, iLeft = 0; t <= iBefore; t++, iLeft += iTileWidth)
+    for (int y = 0; y < iH; y++)
+     for (int x = iLeft; x < (t < iBefore ? iLeft + iTileWidth : iW); x++)
+      lstScan.Add(asMosaic[y, x]);
 
    List<byte> lst = new List<byte>(ab) { 0xFF, 0xD8 };
    void Seg(int iMarker, params byte[] abData)
@@ -78,14 +86,7 @@ namespace FocusPockus.Tests
    for (int y = 0; y < iH; y++)
     for (int x = 0; x < iW; x++)
     {
-     // The same slice layout the reader undoes
-     int iRealX = x, iRealY = y;
-     if (iTiles > 0)
-     {
-      iRealX = x%iTileWidth + y/(iH/iTiles)*iTileWidth;
-      iRealY = y%(iH/iTiles)*iTiles + x/iTileWidth;
-     }
-     aiRow[x] = asMosaic[iRealY, iRealX];
+     aiRow[x] = lstScan[y*iW + x];
      int iDiff = aiRow[x] - (x < 2 ? aiPred[x] : aiRow[x-2]);
      if (x < 2) aiPred[x] = aiRow[x];
      int iLen = 0;

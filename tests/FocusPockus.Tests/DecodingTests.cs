@@ -28,11 +28,24 @@ namespace FocusPockus.Tests
   public void SlicedScanDecodesToTheMosaicEncoded()
   {
    short[,] asMosaic = Mosaic();
-   CR2Reader reader = Decode(Cr2Writer.Write(asMosaic, 48), 0);
+   // Slices 30, 30 and 36 over 32 rows, which three does not divide
+   CR2Reader reader = Decode(Cr2Writer.Write(asMosaic, 30, iLastTileWidth: 36), 0);
 
    Assert.Equal(asMosaic, reader.RawData);
    Assert.Equal(72, reader.Thumbnail.Width);
    Assert.Equal(48, reader.Thumbnail.Height);
+  }
+
+  [Fact]
+  public void SlicesThatDoNotMakeUpTheRowAreRejected()
+  {
+   // The last slice 0 wide: 30, 30 and 30 leave 6 of the 96 columns
+   byte[] abFile = Cr2Writer.Write(Mosaic(), 30, iLastTileWidth: 36);
+   abFile[0x284] = 0;
+   CR2Reader reader = Cr2Writer.Open(Cr2Writer.TempFile(abFile));
+   Assert.True(reader.ReadMetadata());
+
+   Assert.Equal("Invalid Canon tile layout", Assert.Throws<InvalidFileContentException>(() => reader.ReadRaw()).Message);
   }
 
   [Fact]

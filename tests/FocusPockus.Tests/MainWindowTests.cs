@@ -160,6 +160,27 @@ namespace FocusPockus.Tests
    }
   }
 
+  [Fact]
+  public void StripIsRepaintedWithoutTheFrameAfterTheMessage()
+  {
+   WriteRaw("a.CR2", new short[224, 416]);
+   File.WriteAllText(Path.Combine(m_strDir, "x.CR2"), "text");
+   using (MainForm form = new MainForm())
+   {
+    form.Show();
+    ClickEntry(form, "a.CR2");
+    Rectangle rectPainted = Rectangle.Empty;
+    Strip(form).Paint += delegate { rectPainted = (Rectangle)Field(Strip(form), "rectToDraw"); };
+    Application.DoEvents();
+    Assert.NotEqual(Rectangle.Empty, rectPainted);
+
+    // While the message is open the strip shows x.CR2 with the frame of a.CR2
+    MessageOf(() => ClickEntry(form, "x.CR2"));
+    Application.DoEvents();
+    Assert.Equal(Rectangle.Empty, rectPainted);
+   }
+  }
+
   [Theory]
   [InlineData(0, "Unrecognizable byte order")]
   [InlineData(0x100 + 2 + 12 + 1, "No raw image found in this file")]

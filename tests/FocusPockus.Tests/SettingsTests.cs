@@ -32,10 +32,13 @@ namespace FocusPockus.Tests
    Assert.Equal("180", cfg["ViewHeight"]);
    Assert.Equal(strProgramDir, cfg["StartLocation"]);
 
-   // An empty start folder opens the program folder too
-   File.WriteAllText(CfgPath, "StartLocation=\"\"\n");
-   using (MainForm form = new MainForm())
-    Assert.Equal(strProgramDir, Strip(form).Directory);
+   // An empty start folder, or one that no longer exists, opens the program folder too
+   foreach (string strStart in new[] { "", m_strDir + "/gone" })
+   {
+    File.WriteAllText(CfgPath, "StartLocation=\"" + strStart + "\"\n");
+    using (MainForm form = new MainForm())
+     Assert.Equal(strProgramDir, Strip(form).Directory);
+   }
   }
 
   [Fact]
