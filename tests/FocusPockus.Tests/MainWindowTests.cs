@@ -53,6 +53,22 @@ namespace FocusPockus.Tests
    finally { timer.Dispose(); }
   }
 
+  /// <summary>
+  /// Handles messages until done gives true or two seconds pass. Mono's DoEvents can wait on the
+  /// X server for good when no message comes; the running timer wakes it.
+  /// </summary>
+  internal static void PumpUntil(Func<bool> done)
+  {
+   using (Timer timer = new Timer())
+   {
+    timer.Interval = 20;
+    timer.Start();
+    DateTime dtEnd = DateTime.Now.AddSeconds(2);
+    while (!done() && DateTime.Now < dtEnd)
+     Application.DoEvents();
+   }
+  }
+
   /// <summary>Closes the MessageBox that act shows and returns its text.</summary>
   internal static string MessageOf(Action act)
   {
@@ -169,14 +185,15 @@ namespace FocusPockus.Tests
    {
     form.Show();
     ClickEntry(form, "a.CR2");
-    Rectangle rectPainted = Rectangle.Empty;
+    Rectangle? rectPainted = null;
     Strip(form).Paint += delegate { rectPainted = (Rectangle)Field(Strip(form), "rectToDraw"); };
-    Application.DoEvents();
+    PumpUntil(() => rectPainted != null);
     Assert.NotEqual(Rectangle.Empty, rectPainted);
 
     // While the message is open the strip shows x.CR2 with the frame of a.CR2
     MessageOf(() => ClickEntry(form, "x.CR2"));
-    Application.DoEvents();
+    rectPainted = null;
+    PumpUntil(() => rectPainted != null);
     Assert.Equal(Rectangle.Empty, rectPainted);
    }
   }
