@@ -188,7 +188,7 @@ namespace FocusPockus.Tests
     Rectangle? rectPainted = null;
     Strip(form).Paint += delegate { rectPainted = (Rectangle)Field(Strip(form), "rectToDraw"); };
     PumpUntil(() => rectPainted != null);
-    Assert.NotEqual(Rectangle.Empty, rectPainted);
+    Assert.NotEqual(Rectangle.Empty, rectPainted.GetValueOrDefault());
 
     // While the message is open the strip shows x.CR2 with the frame of a.CR2
     MessageOf(() => ClickEntry(form, "x.CR2"));
