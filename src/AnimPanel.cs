@@ -111,7 +111,7 @@ namespace FocusPockus
 			bmpEnd = null;
 			currentFrame = 0;
 			stepHeight = 0;
-			brushBlack = new SolidBrush(Color.Black);
+			brushBlack = Brushes.Black;
 			bVGA = (Screen.PrimaryScreen.Bounds.Width>=480);
 		}
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Drawing;
 using System.Windows.Forms;
@@ -254,7 +255,7 @@ namespace FocusPockus
                         if (m_Ifds[m_uiIFDcount].dateTime.type == Tag.ValueType.String)
                         {
                             m_Ifds[m_uiIFDcount].dateTime.dateTime =
-                                DateTime.ParseExact(m_Ifds[m_uiIFDcount].dateTime.strVal, "yyyy:MM:dd HH:mm:ss", null);
+                                DateTime.ParseExact(m_Ifds[m_uiIFDcount].dateTime.strVal, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
                             m_Ifds[m_uiIFDcount].dateTime.type = Tag.ValueType.DateTime;
                             m_Metadata.dtDateTime = m_Ifds[m_uiIFDcount].dateTime.dateTime;
                         }
@@ -566,7 +567,7 @@ namespace FocusPockus
 
         /// <summary>
         /// Decodes the scan that ReadMetadata left the stream at, stretches it by the auto contrast
-        /// and makes the thumbnail.
+        /// to 12 bits and makes the thumbnail.
         /// </summary>
         internal override void ReadRaw()
         {
@@ -595,6 +596,13 @@ namespace FocusPockus
                     for (int x = 0; x < m_asRawBuffer.GetLength(1); x++)
                         m_asRawBuffer[y, x] = (short)RawBinReader.ClipTo12Bits(
                             (m_asRawBuffer[y, x] - m_sMinValue) * 4095 / (m_sMaxValue - m_sMinValue));
+            }
+            // With nothing to stretch, samples deeper than 12 bits are shifted down to 12
+            else if (m_Metadata.uiBitsPerChannel > 12)
+            {
+                for (int y = 0; y < m_asRawBuffer.GetLength(0); y++)
+                    for (int x = 0; x < m_asRawBuffer.GetLength(1); x++)
+                        m_asRawBuffer[y, x] = (short)(m_asRawBuffer[y, x] >> (int)(m_Metadata.uiBitsPerChannel - 12));
             }
 
             GenerateThumbnail();

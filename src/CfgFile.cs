@@ -97,9 +97,8 @@ namespace FocusPockus
 								}
 							}
 
-							// Hashtable.Add throws on a key that appears twice in the file, so
-							// each key may be listed only once.
-							hashTable.Add(tmp[0],value);
+							// A key that appears twice in the file takes its last value
+							hashTable[tmp[0]]=value;
 						}
 					}
 				}
@@ -147,8 +146,10 @@ namespace FocusPockus
 							{
 								strRet=tmp[1];
 
-								// remove any comments 
-								string[] tmp2 = strRet.Split(new char[]{'#'});
+								// remove any comments; a quoted value ends at its closing quote, so a #
+								// inside the quotes stays part of the value
+								string[] tmp2 = (strRet.StartsWith("\"") || strRet.StartsWith("'"))
+									? new string[]{strRet.Split(strRet[0])[1]} : strRet.Split(new char[]{'#'});
 								strRet = tmp2[0];
 								strRet = strRet.Trim();
 

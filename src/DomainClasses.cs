@@ -117,6 +117,10 @@ namespace FocusPockus
                   j++;
                   bSubDirUp = true;
                }
+               // The name bitmaps of the folder left are released
+               if (m_aDirElements != null)
+                  foreach (DirElement elem in m_aDirElements)
+                     if (elem.bmpText != null) elem.bmpText.Dispose();
                m_aDirElements = new DirElement[j];
                n = 0;
                // Raw images are placed first, then the up entry, then subfolders, whatever order
@@ -312,7 +316,7 @@ namespace FocusPockus
                   szSize = g.MeasureString(strToShow, Font);
                   float fCentered = (m_iThumbWidth - szSize.Width) / 2;
                   g.DrawString(strToShow, Font,
-                     new SolidBrush(Color.Black),
+                     Brushes.Black,
                      new RectangleF( x+fCentered-m_scrollBar.Value,
                                      y+m_iThumbHeight+m_iThumb_TextSpace,
                                      m_iThumbWidth, m_iFontHeight) );
@@ -366,6 +370,8 @@ namespace FocusPockus
       /// </summary>
       protected void CreateNameBitmap(int iDirElemIdx)
       {
+         if (m_aDirElements[iDirElemIdx].bmpText != null)
+            m_aDirElements[iDirElemIdx].bmpText.Dispose();
          m_aDirElements[iDirElemIdx].bmpText =
             new Bitmap(m_iThumbWidth + m_iInterThumbSpace,
                        ClientRectangle.Height - m_iThumbHeight);
@@ -384,7 +390,7 @@ namespace FocusPockus
             else strToShow = m_aDirElements[iDirElemIdx].name;
             szSize = g.MeasureString(strToShow, Font);
             float fCentered = (m_iThumbWidth - szSize.Width) / 2;
-            g.DrawString(strToShow, Font, new SolidBrush(Color.Black), (int)fCentered, 0);
+            g.DrawString(strToShow, Font, Brushes.Black, (int)fCentered, 0);
          }
          g.Dispose();
       }

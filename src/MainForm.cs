@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -124,6 +125,8 @@ namespace FocusPockus
       MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
       // The strip painted while the message was open still shows the previous frame
       ThumbList.Invalidate();
+      // The view's data may be released already, so the image shown before is decoded again
+      m_strShownImage = null;
       return rectRet;
      }
 
@@ -196,7 +199,7 @@ namespace FocusPockus
    strCfgVal = config["AutoContrastTolerance"];
    // A negative value is sent through the OverflowException handler so that it is reset to the
    // default. On a FormatException the earlier default stays.
-   try { m_dAutoContrastTolerance = strCfgVal==null ? 0.1 : Double.Parse(strCfgVal); if (m_dAutoContrastTolerance<0) throw new OverflowException(); }
+   try { m_dAutoContrastTolerance = strCfgVal==null ? 0.1 : Double.Parse(strCfgVal, CultureInfo.InvariantCulture); if (m_dAutoContrastTolerance<0) throw new OverflowException(); }
    catch (FormatException) { MessageBox.Show("Invalid AutoContrastTolerance format in FocusPockus.cfg, using default", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1); }
    catch (OverflowException) { m_dAutoContrastTolerance = 0.1; MessageBox.Show("Invalid AutoContrastTolerance value in FocusPockus.cfg, using default", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1); }
    strCfgVal = config["ViewWidth"];
@@ -343,7 +346,7 @@ namespace FocusPockus
 
    config["LoadAnimation"] = m_bShowRawLoadAnim ? "1" : "0";
    config["DemosaicAnimation"] = m_bShowDemosaicAnim ? "1" : "0";
-   config["AutoContrastTolerance"] = settingsForm.updnAutoconTolerance.Text;
+   config["AutoContrastTolerance"] = m_dAutoContrastTolerance.ToString(CultureInfo.InvariantCulture);
    config["ViewWidth"] = m_iViewWidth.ToString();
    config["ViewHeight"] = m_iViewHeight.ToString();
    config["SaveStartLocation"] = m_bSaveStartPosition ? "1" : "0";

@@ -1,5 +1,8 @@
 using System;
+using System.Drawing;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace FocusPockus.Tests
@@ -37,6 +40,20 @@ namespace FocusPockus.Tests
   }
 
   [Fact]
+  public void FlatFourteenBitPictureGivesAGreyThumbnail()
+  {
+   // At 14 bits the reader starts its predictors at 8192, not the writer's 2048, so every 4000
+   // decodes as 10144. A flat picture is not stretched; 10144 is 2536 at 12 bits, grey 157.
+   short[,] asFlat = new short[32, 96];
+   for (int k = 0; k < asFlat.Length; k++) asFlat[k/96, k%96] = 4000;
+   byte[] abFile = Cr2Writer.Write(asFlat, 0);
+   abFile[0x406] = 14;
+   CR2Reader reader = Decode(abFile, 0.1);
+
+   Assert.Equal(Color.FromArgb(157, 157, 157).ToArgb(), reader.Thumbnail.GetPixel(0, 0).ToArgb());
+  }
+
+  [Fact]
   public void SlicesThatDoNotMakeUpTheRowAreRejected()
   {
    // The last slice 0 wide: 30, 30 and 30 leave 6 of the 96 columns
@@ -69,10 +86,15 @@ namespace FocusPockus.Tests
   [InlineData("Canon EOS 400D DIGITAL", 42, 18)]
   [InlineData("Canon EOS 350D DIGITAL", 42, 14)]
   [InlineData("Canon EOS 5D", 90, 34)]
-  public void MetadataAndBlackBordersOfTheModel(string strModel, int iLeft, int iTop)
+  // Thai counts years from another era; the file's date is Gregorian whatever the culture
+  [InlineData(Cr2Writer.DEFAULT_MODEL, 74, 12, "th-TH")]
+  public void MetadataAndBlackBordersOfTheModel(string strModel, int iLeft, int iTop, string strCulture = "")
   {
    CR2Reader reader = Cr2Writer.Open(Cr2Writer.TempFile(Cr2Writer.Write(Mosaic(), 48, strModel)));
-   Assert.True(reader.ReadMetadata());
+   CultureInfo ciOld = Thread.CurrentThread.CurrentCulture;
+   Thread.CurrentThread.CurrentCulture = new CultureInfo(strCulture);
+   try { Assert.True(reader.ReadMetadata()); }
+   finally { Thread.CurrentThread.CurrentCulture = ciOld; }
    Metadata meta = reader.Meta;
 
    Assert.Equal("Canon", meta.strCamMake);

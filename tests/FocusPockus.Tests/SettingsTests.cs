@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,6 +33,12 @@ namespace FocusPockus.Tests
    Assert.Equal("180", cfg.ReadString("ViewWidth"));
    Assert.Equal("180", cfg["ViewHeight"]);
    Assert.Equal(strProgramDir, cfg["StartLocation"]);
+
+   // The file's 0.1 stays 0.1 where the decimal separator is a comma
+   CultureInfo ciOld = Thread.CurrentThread.CurrentCulture;
+   Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+   try { using (MainForm form = new MainForm()) Assert.Equal(0.1, (double)Field(form, "m_dAutoContrastTolerance")); }
+   finally { Thread.CurrentThread.CurrentCulture = ciOld; }
 
    // An empty start folder, or one that no longer exists, opens the program folder too
    foreach (string strStart in new[] { "", m_strDir + "/gone" })
@@ -81,6 +89,11 @@ namespace FocusPockus.Tests
     Assert.Equal(new Size(200, 180), View(form).ClientSize);
    }
    Assert.Equal(strCfg, File.ReadAllText(CfgPath));
+
+   // A key given twice, as after an edit by hand, takes its last value
+   File.AppendAllText(CfgPath, "ViewWidth=150\n");
+   using (MainForm form = new MainForm())
+    Assert.Equal(150, View(form).ClientSize.Width);
   }
 
   [Theory]
