@@ -130,7 +130,7 @@ namespace FocusPockus
             if (m_Owner != null)
             {
                 m_LJpegReader.Owner = this;
-                m_LJpegReader.CallBackAfter = 50;
+                m_LJpegReader.CallBackAfter = CALL_UPDATEANIM_AFTER;
             }
             // Go to raw data offset
             m_strmIn.Seek(m_Ifds[m_iRawIFDindex].stripOffset.AsUInt(), SeekOrigin.Begin);
@@ -369,7 +369,7 @@ namespace FocusPockus
                     case TIFFtags.MkerNoteWB:
                         {
                             UInt16 usType = m_binReader.ReadShort();
-                            if (usType == 3)
+                            if (usType == (ushort)Tag.ValueType.UShort)
                             {
                                 UInt32 uiCount = m_binReader.ReadLong();
                                 UInt32 uiOffset = m_binReader.ReadLong();
@@ -444,7 +444,7 @@ namespace FocusPockus
 
             // Read marker, It should be a 0xFFD8
             ushort usMarker = m_binReader.ReadShort();
-            if (usMarker != 0xFFD8)
+            if (usMarker != (ushort)JpegMarkers.JpegStart)
                 throw (new InvalidFileContentException("Invalid JPEG block start"));
 
             // Parse data
@@ -559,7 +559,7 @@ namespace FocusPockus
                         break;
                 }
             }
-            while ((usMarker != 0xFFD9) &&
+            while ((usMarker != (ushort)JpegMarkers.JpegEnd) &&
                 (usMarker != (ushort)JpegMarkers.StartOfScan));
             // Restore current byte order
             m_binReader.ByteOrder = boPrevByteOrder;
