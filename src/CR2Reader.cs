@@ -313,7 +313,7 @@ namespace FocusPockus
                             m_Ifds[m_uiIFDcount].exposureProgram = new Tag();
                         m_Ifds[m_uiIFDcount].exposureProgram.Read(m_binReader);
                         if (m_Ifds[m_uiIFDcount].exposureProgram.IsNumeric())
-                            m_Metadata.exposureProgram = (ExpProgram)(ushort)m_Ifds[m_uiIFDcount].exposureProgram.AsUInt();
+                            m_Metadata.exposureProgram = (ExpProgram)m_Ifds[m_uiIFDcount].exposureProgram.AsUInt();
                         break;
                     case TIFFtags.ISOspeed:
                         if (m_Ifds[m_uiIFDcount].isoSpeed == null)
@@ -327,7 +327,7 @@ namespace FocusPockus
                             m_Ifds[m_uiIFDcount].meteringMode = new Tag();
                         m_Ifds[m_uiIFDcount].meteringMode.Read(m_binReader);
                         if (m_Ifds[m_uiIFDcount].meteringMode.IsNumeric())
-                            m_Metadata.meteringMode = (MeteringMode)(ushort)m_Ifds[m_uiIFDcount].meteringMode.AsUInt();
+                            m_Metadata.meteringMode = (MeteringMode)m_Ifds[m_uiIFDcount].meteringMode.AsUInt();
                         break;
                     case TIFFtags.FocalLength:
                         if (m_Ifds[m_uiIFDcount].focalLength == null)
@@ -387,10 +387,10 @@ namespace FocusPockus
 
                                 if ((m_Metadata.WB == null) || (m_Metadata.WB.Length != 4))
                                     m_Metadata.WB = new float[4];
-                                m_Metadata.WB[0] = (float)m_binReader.ReadShort();
-                                m_Metadata.WB[1] = (float)m_binReader.ReadShort();
-                                m_Metadata.WB[3] = (float)m_binReader.ReadShort();
-                                m_Metadata.WB[2] = (float)m_binReader.ReadShort();
+                                m_Metadata.WB[0] = m_binReader.ReadShort();
+                                m_Metadata.WB[1] = m_binReader.ReadShort();
+                                m_Metadata.WB[3] = m_binReader.ReadShort();
+                                m_Metadata.WB[2] = m_binReader.ReadShort();
                             }
                         }
                         break;
@@ -499,8 +499,8 @@ namespace FocusPockus
                             m_Ifds[m_iRawIFDindex].channelsPerPixel = new Tag();
                         m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal = abtData[5];
                         m_Ifds[m_iRawIFDindex].channelsPerPixel.type = Tag.ValueType.Byte;
-                        m_Metadata.uiChannelCount = (uint)m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
-                        m_LJpegReader.ChannelCount = (uint)m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
+                        m_Metadata.uiChannelCount = m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
+                        m_LJpegReader.ChannelCount = m_Ifds[m_iRawIFDindex].channelsPerPixel.btVal;
 
                         // Real width is a width per all channels minus black pixels space
                         m_Metadata.uiRealWidth = (uint)m_Ifds[m_iRawIFDindex].width.usVal*m_Metadata.uiChannelCount - LEFT_BLACK_SPACE - 2;

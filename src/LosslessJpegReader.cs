@@ -80,7 +80,7 @@ namespace FocusPockus
    // bitstream.
    binReader.SkipByteAfterFF = true; // lossless jpeg reader expects to be able to read FF00 as a byte FF, while not acutally reading the byte 00
 
-   Int32 uiX, uiY, iMaxOutX;
+   Int32 iX, iY, iMaxOutX;
    short[] asCurrentRow;
 
    if (m_uiWidth==0 || m_uiHeight==0 || m_uiChannelCount==0 || m_uiChannelCount>MAX_CHANNELS)
@@ -115,19 +115,19 @@ namespace FocusPockus
    // Each slice before the last holds all rows of its columns, e.g. 1728 by 3456 samples.
    long lCanonTileSize = (long)usCanonTileWidth*m_uiHeight;
 	
-   for (uiY=0; uiY<m_uiHeight; uiY++)
+   for (iY=0; iY<m_uiHeight; iY++)
    { 
     // The progress animation advances every N decoded rows, and only when an owner is set.
-    if (m_Owner!=null && uiY % m_iCallbackEveryNRows == 0)
+    if (m_Owner!=null && iY % m_iCallbackEveryNRows == 0)
      m_Owner.UpdateAnimCallback();
 
     LoadRow(binReader, asCurrentRow);
 
     // asCurrentRow now contains the decoded values of the current row
 
-    for (uiX=0; uiX<iMaxOutX; uiX++)
+    for (iX=0; iX<iMaxOutX; iX++)
     {   
-     Int32 iRealX = (Int32)uiX, iRealY = (Int32)uiY; // for canon tiles...
+     Int32 iRealX = iX, iRealY = iY; // for canon tiles...
      // if this is a tile'd type, move it back to original pixel...
 
      if (iCanonTileCount>0)
@@ -135,14 +135,14 @@ namespace FocusPockus
       // A Canon CR2 contains a single JPEG file whose scan holds the slices one after another,
       // left to right; each slice holds all rows of its columns, top to bottom, so the sample's
       // place in the scan gives its slice, and its place in the slice its row and column.
-      long lN = (long)uiY*iMaxOutX + uiX;
+      long lN = (long)iY*iMaxOutX + iX;
       long lTile = Math.Min(lN/lCanonTileSize, iCanonTileCount);
       long lTileWidth = lTile<iCanonTileCount ? usCanonTileWidth : usCanonLastTileWidth;
       lN -= lTile*lCanonTileSize;
       iRealX = (Int32)(lTile*usCanonTileWidth + lN%lTileWidth);
       iRealY = (Int32)(lN/lTileWidth);
      }
-     m_asRawBuffer[iRealY,iRealX] = asCurrentRow[uiX];
+     m_asRawBuffer[iRealY,iRealX] = asCurrentRow[iX];
     }
    }
 

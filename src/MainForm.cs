@@ -314,7 +314,7 @@ namespace FocusPockus
    settingsForm.cboxDemosaicAnim.Checked = m_bShowDemosaicAnim;
    // The list index counts down from 100.0 in steps of 0.1, e.g. a tolerance of 0.1 gives index
    // (100.0-0.1)/0.1 = 999.
-   settingsForm.updnAutoconTolerance.SelectedIndex = (int)((new Decimal(1000,0,0,false,1)-new Decimal(m_dAutoContrastTolerance))/new Decimal(1,0,0,false,1));
+   settingsForm.updnAutoconTolerance.SelectedIndex = (int)((100.0M-new Decimal(m_dAutoContrastTolerance))/0.1M);
    settingsForm.updnViewWidth.Value = m_iViewWidth;
    settingsForm.updnViewHeight.Value = m_iViewHeight;
    settingsForm.cboxNamesAsBmp.Checked = m_bFNamesAsBmp;

@@ -100,7 +100,7 @@ namespace FocusPockus
      m_sCurrentBit = 0;
     }
 
-    iRet = iRet<<8 | (Int32)m_bBitBuffer;
+    iRet = iRet<<8 | m_bBitBuffer;
     Int16 sSkip = (Int16)(s>8-m_sCurrentBit ? 8-m_sCurrentBit : s);
     s -= sSkip;
     m_sCurrentBit += sSkip;
@@ -108,7 +108,7 @@ namespace FocusPockus
 
 // keep only the lower sBitCount bits
    iRet = (iRet>>(8-m_sCurrentBit)) & ((1 << sBitCount)-1);
-   return (int)iRet;
+   return iRet;
   }
 
   /// <summary>

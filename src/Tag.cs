@@ -67,9 +67,9 @@ namespace FocusPockus
 	        } else if (this.type == Tag.ValueType.Rational) {
 	            return this.ratlVal.GetDecimal();
 	        } else if (this.type == Tag.ValueType.Float) {
-	            return (decimal)(float)this.fVal;
+	            return (decimal)this.fVal;
 	        } else if (this.type == Tag.ValueType.Double) {
-	            return (decimal)(double)this.dVal;
+	            return (decimal)this.dVal;
 	        } else {
 	            return 0;
 	        }
