@@ -95,7 +95,7 @@ namespace FocusPockus
             {
                m_strDirectory = value;
                DirectoryInfo dirInfo = new DirectoryInfo(value);
-               //Step 1. Entry for each subdirectory and .CR2 file
+               //Entry for each subdirectory and .CR2 file
                FileSystemInfo[] aInfo = dirInfo.GetFileSystemInfos();
                int n;
                int j = 0;

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace FocusPockus
 {
- partial class LosslessJpegReader
+ class LosslessJpegReader
  {
   // The following are hard-codings or Canons implementation of Lossless JPEG
   const int MAX_CHANNELS = 3;
